@@ -42,7 +42,7 @@ public static class LowLatencyWebSocket
 
                 // With no addresses or only non-socket failures, HostUnreachable is reported
                 // instead.
-                throw new SocketException((last as SocketException)?.ErrorCode ?? (int)SocketError.HostUnreachable);
+                throw new SocketException((int)((last as SocketException)?.SocketErrorCode ?? SocketError.HostUnreachable));
             }
         };
 

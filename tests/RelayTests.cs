@@ -60,6 +60,19 @@ public sealed class RelayTests
     }
 
     [Fact]
+    public async Task Connect_ToAPortWhereNothingListens_ReportsConnectionRefused()
+    {
+        var (client, invoker) = LowLatencyWebSocket.Create();
+
+        Exception? error = await Assert.ThrowsAsync<WebSocketException>(() =>
+            client.ConnectAsync(new Uri($"ws://localhost:{FreePort()}/"), invoker, Ct));
+        while (error is not null and not SocketException)
+            error = error.InnerException;
+
+        Assert.Equal(SocketError.ConnectionRefused, Assert.IsType<SocketException>(error).SocketErrorCode);
+    }
+
+    [Fact]
     public async Task SendAsync_DeliversTheFrame_AndRefusesAnOversizedPayloadLeavingTheGateFree()
     {
         var (client, peer) = await ConnectAsync();
